@@ -26,8 +26,8 @@ namespace SignIn
         private readonly string _userName;
         private readonly string _userId;
         private readonly string _clientId;
-        private readonly ConcurrentDictionary<string, string> _refreshTokens = new ConcurrentDictionary<string, string>();
-        private readonly ConcurrentDictionary<string, string> _codes = new ConcurrentDictionary<string, string>();
+        private readonly ConcurrentDictionary<string, bool> _refreshTokens = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, bool> _codes = new ConcurrentDictionary<string, bool>();
 
         public string Url { get; }
 
@@ -55,7 +55,7 @@ namespace SignIn
         public string IssueRefreshToken()
         {
             var refreshToken = NewSecret();
-            _refreshTokens[refreshToken] = _clientId;
+            _refreshTokens[refreshToken] = true;
             return refreshToken;
         }
 
@@ -120,7 +120,7 @@ namespace SignIn
                      && query["response_type"] == "code" && query["redirect_uri"] == RedirectUri)
             {
                 var code = NewSecret();
-                _codes[code] = $"{_clientId} {RedirectUri}";
+                _codes[code] = true;
                 response.Redirect($"{site}{Endpoints}oauth/oob?code={code}");
             }
             else if (path == Endpoints + "oauth/oob")
@@ -154,9 +154,9 @@ namespace SignIn
             switch (grantType)
             {
                 case "refresh_token":
-                    return _refreshTokens.TryGetValue(refreshToken ?? "", out var client) && client == clientId;
+                    return _refreshTokens.ContainsKey(refreshToken ?? "") && clientId == _clientId;
                 case "authorization_code":
-                    return _codes.TryRemove(code ?? "", out var grant) && grant == $"{clientId} {redirectUri}";
+                    return _codes.TryRemove(code ?? "", out _) && clientId == _clientId && redirectUri == RedirectUri;
                 default:
                     return false;
             }
