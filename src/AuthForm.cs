@@ -26,8 +26,8 @@ namespace OAuth
         public AuthForm(string server, string authUrl, string clientId, 
                         IntPtr owner, int width, int height)
         {
-            _authUrl = authUrl.ToLower();
-            _clientId = clientId.ToLower();
+            _authUrl = authUrl;
+            _clientId = clientId;
 
             InitializeComponent();
 
@@ -36,9 +36,9 @@ namespace OAuth
             Width = width;
             Height = height;
 
-            if (owner != IntPtr.Zero)
+            if (owner != IntPtr.Zero && Form.FromHandle(owner) is Form ownerForm)
             {
-                Owner = (Form)Form.FromHandle(owner);
+                Owner = ownerForm;
                 ShowIcon = Owner.ShowIcon;
                 Icon = Owner.Icon;
                 StartPosition = FormStartPosition.CenterParent;
@@ -75,9 +75,9 @@ namespace OAuth
 
         private void AuthWebBrowser_Navigated(object sender, WebBrowserNavigatedEventArgs e)
         {
-            NameValueCollection query = HttpUtility.ParseQueryString(e.Url.Query.ToLower());
+            NameValueCollection query = HttpUtility.ParseQueryString(e.Url.Query);
             var url = e.Url.ToString().ToLower();
-            if (url.Contains(_authUrl) && url.Contains("oauth/oob") && query.AllKeys.Contains("code"))
+            if (url.Contains(_authUrl.ToLower()) && url.Contains("oauth/oob") && query.AllKeys.Contains("code"))
             {
                 _timer.Stop();
                 AuthorizationCode = query["code"];
@@ -94,6 +94,7 @@ namespace OAuth
 
             InternetSetOption(IntPtr.Zero, 81 /* INTERNET_OPTION_SUPPRESS_BEHAVIOR */,
                               optionPtr, Marshal.SizeOf(suppressCookiePersist));
+            Marshal.FreeCoTaskMem(optionPtr);
          }
 
         protected override void Dispose(bool disposing)

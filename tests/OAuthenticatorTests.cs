@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using OAuth;
 using SignIn;
@@ -13,7 +14,7 @@ namespace Tests
 {
     public class StandIn : IDisposable
     {
-        public readonly SignInServer Server = new SignInServer(FreePort(), "alice", "1001", "desktop");
+        public readonly SignInServer Server = new SignInServer(FreePort(), "alice", "1001", "Desktop");
 
         public static int FreePort()
         {
@@ -42,7 +43,7 @@ namespace Tests
         public void RefreshesOnlyWithAnIssuedTokenFromAnAnsweringServer()
         {
             var issued = _server.IssueRefreshToken();
-            var authenticator = new OAuthenticator(_server.Url, "desktop");
+            var authenticator = new OAuthenticator(_server.Url, "Desktop");
             authenticator.SetTokens(issued, "");
             Assert.True(authenticator.RefreshTokens(false, 0, 0, 0, out var canceled));
             Assert.False(canceled);
@@ -62,7 +63,7 @@ namespace Tests
         [Fact]
         public void RefreshesThroughTheProxy()
         {
-            var authenticator = new OAuthenticator("http://oauth.invalid", "desktop");
+            var authenticator = new OAuthenticator("http://oauth.invalid", "Desktop");
             authenticator.SetProxy(_server.Url);
             authenticator.SetTokens(_server.IssueRefreshToken(), "");
             Assert.True(authenticator.RefreshTokens(false, 0, 0, 0, out _));
@@ -71,9 +72,12 @@ namespace Tests
         [Fact]
         public void SignsInWhenTheBrowserLandsOnTheCode()
         {
-            var authenticator = new OAuthenticator(_server.Url, "desktop");
+            var authenticator = new OAuthenticator(_server.Url, "Desktop");
+            var display = XOpenDisplay(null);
+            var nativeOwner = XCreateSimpleWindow(display, XDefaultRootWindow(display), 0, 0, 100, 100, 0, 0, 0);
             PlayBrowser(form => Navigated(form, Landing(SignInPage(form))));
-            Assert.True(authenticator.RefreshTokens(true, 0, 600, 800, out var canceled));
+            Assert.True(authenticator.RefreshTokens(true, nativeOwner.ToInt64(), 600, 800, out var canceled));
+            XCloseDisplay(display);
             Assert.False(canceled);
             authenticator.GetTokens(out _, out var accessToken);
             Assert.Equal("1001", Token.FromString(accessToken).GetUserId());
@@ -83,7 +87,7 @@ namespace Tests
         public void StaysOpenOnOtherPagesAndCancelsWhenClosed()
         {
             var stayedOpen = false;
-            var authenticator = new OAuthenticator(_server.Url, "desktop");
+            var authenticator = new OAuthenticator(_server.Url, "Desktop");
             PlayBrowser(form =>
             {
                 Navigated(form, SignInPage(form));
@@ -93,6 +97,20 @@ namespace Tests
             Assert.True(canceled);
             Assert.True(stayedOpen);
         }
+
+        // A window of this display that isn't Windows Forms', as a native program's is.
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [DllImport("libX11")]
+        private static extern IntPtr XDefaultRootWindow(IntPtr display);
+
+        [DllImport("libX11")]
+        private static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height,
+                                                         uint borderWidth, ulong border, ulong background);
+
+        [DllImport("libX11")]
+        private static extern int XCloseDisplay(IntPtr display);
 
         // Plays the browser engine that Mono lacks once the dialog is open, then closes the dialog as a user would if still open.
         private static void PlayBrowser(Action<AuthForm> play)

@@ -19,7 +19,7 @@ namespace SignIn
 {
     public class SignInServer : IDisposable
     {
-        private const string Realm = "desktop";
+        private const string Realm = "Desktop";
         private const string RedirectUri = "urn:ietf:wg:oauth:2.0:oob";
         private const string Endpoints = "/auth/realms/" + Realm + "/protocol/openid-connect/";
         private readonly HttpListener _listener = new HttpListener();
@@ -83,7 +83,7 @@ namespace SignIn
             {
                 random.GetBytes(bytes);
             }
-            return BitConverter.ToString(bytes).Replace("-", "").ToLower();
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
 
         private void Serve()
