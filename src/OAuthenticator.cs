@@ -22,7 +22,7 @@ namespace OAuth
 
         public OAuthenticator(string server, string clientId, ILog logger = null)
         {
-            _log = logger ?? new EmptyLog();
+            _log = logger ?? new DefaultLog();
             _log.Info($"OAuthenticator(): server={server}, clientId={clientId}");
 
             _server = server;

@@ -2,7 +2,7 @@ using OCL_Logging;
 
 namespace OAuth
 {
-    class EmptyLog : ILog
+    class DefaultLog : ILog
     {
         public void Info(string message)
         {
